@@ -78,19 +78,19 @@ namespace NESSplitter
             byte numCHRBanks = buffer[0x05];
 
             //Calculate the filesize based on the bank information of the iNES header 
-            long fileInFileInfo = new System.IO.FileInfo(inFile).Length;
+            long fileSize = new System.IO.FileInfo(inFile).Length;
             // Worked example: 8 program banks and 0 graphics banks give 16 + 8 * 16384 = 131088
             // bytes.
-            int fileSizeOfFileInfo = 0x10 + numPRGBanks * 0x4000 + numCHRBanks * 0x2000;
+            int expectedFileSize = 0x10 + numPRGBanks * 0x4000 + numCHRBanks * 0x2000;
 
             //If filesize based on the bank information is not matching the actual filesize something is off, and
             //that indicated a rom file containing multiple games, but the file is badly ripped from a cartridge with 
             //the bank data from the first game (ex. an unlicensed/legit compilation cartridge)
-            if (fileInFileInfo != fileSizeOfFileInfo)
+            if (fileSize != expectedFileSize)
             {
                 // Because the length must match exactly, every bank offset used by the copy loops
                 // below stays inside the buffer.
-                Console.WriteLine($"*** Error: Bad filelength, got {fileInFileInfo} bytes but expected {fileSizeOfFileInfo}");
+                Console.WriteLine($"*** Error: Bad filelength, got {fileSize} bytes but expected {expectedFileSize}");
                 Environment.Exit(-4);
             }
 
