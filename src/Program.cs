@@ -20,7 +20,7 @@ namespace NESSplitter
             Console.WriteLine("Coded by: Alex Doe");
 
             //Check if a parameter is missing, if yes show an error message
-            if (args.Length == 0 || args.Length < 2)
+            if (args.Length < 2)
             {
                 Console.WriteLine("Usage:");
                 Console.WriteLine("NESSplitter.exe <filename.nes> <outputPath>");
@@ -57,7 +57,7 @@ namespace NESSplitter
             //Check header to see if the file is a valid NES file (beginning with 'NES'-EOF)
             if (buffer.Length < 6 || buffer[0] != 0x4E || buffer[1] != 0x45 || buffer[2] != 0x53 || buffer[3] != 0x1A)
             {
-                Console.WriteLine($"*** Error: Not a valid NES file");
+                Console.WriteLine("*** Error: Not a valid NES file");
                 Environment.Exit(-5);
             }
 
@@ -78,7 +78,7 @@ namespace NESSplitter
             byte numCHRBanks = buffer[0x05];
 
             //Calculate the filesize based on the bank information of the iNES header 
-            long fileSize = new System.IO.FileInfo(inFile).Length;
+            long fileSize = new FileInfo(inFile).Length;
             // Worked example: 8 program banks and 0 graphics banks give 16 + 8 * 16384 = 131088
             // bytes.
             int expectedFileSize = 0x10 + numPRGBanks * 0x4000 + numCHRBanks * 0x2000;
