@@ -134,7 +134,7 @@ namespace NESSplitter
             {
                 Console.WriteLine("Saving CHRROM...");
                 //Calculate the CHRROM starting offset (0x0010 + (0x4000 * #PRGBanks))
-                int CHRoffset = 0x10 + numPRGBanks * 0x4000;
+                int CHRoffset = PRGoffset + numPRGBanks * 0x4000;
                 byte[] CHRBankBuffer = new byte[0x2000];
 
                 for (int i = 0; i < numCHRBanks; i++)
