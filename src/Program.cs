@@ -155,12 +155,5 @@ namespace NESSplitter
             // Exit code 0 marks success, next to the negative codes used for failures.
             Environment.Exit(0);
         }
-
-        /// <summary>
-        /// Empty instance constructor; Main is static and does its work without an instance.
-        /// </summary>
-        public Program()
-        {
-        }
     }
 }
